@@ -33,8 +33,8 @@ namespace ScannerStandIn
         public Dictionary<byte, byte> Parameters = new Dictionary<byte, byte>();
         public TimeSpan ClockOffset;
         public bool PoweredDown;
+        public string Path;
 
-        private string path;
         private int master;
         private int slave;
 
@@ -76,7 +76,7 @@ namespace ScannerStandIn
         /// </summary>
         public Scanner(string path, TimeSpan clockOffset)
         {
-            this.path = path;
+            this.Path = path;
             this.ClockOffset = clockOffset;
 
             if (openpty(out this.master, out this.slave, IntPtr.Zero, IntPtr.Zero, IntPtr.Zero) != 0)
@@ -113,7 +113,7 @@ namespace ScannerStandIn
         /// </summary>
         public void Dispose()
         {
-            File.Delete(this.path);
+            File.Delete(this.Path);
             close(this.slave);
         }
 
