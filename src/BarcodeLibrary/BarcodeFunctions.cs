@@ -30,11 +30,17 @@ namespace BarcodeLibrary
 
             byte[] interrogateCommand = new byte[] { (byte)0x01, (byte)0x02, (byte)0x00 };
 
-            symbolBaseComm.Send(new PortData(interrogateCommand, interrogateCommand.Length));
+            PortData responseBuffer;
+            try
+            {
+                symbolBaseComm.Send(new PortData(interrogateCommand, interrogateCommand.Length));
 
-            PortData responseBuffer = symbolBaseComm.Receive();
-
-            symbolBaseComm.Close();
+                responseBuffer = symbolBaseComm.Receive();
+            }
+            finally
+            {
+                symbolBaseComm.Close();
+            }
 
             // A reply must be at least 22 bytes and start with 0x06, which is what every command
             // here treats as acceptance.
@@ -64,12 +70,17 @@ namespace BarcodeLibrary
 
             byte[] powerDownCommand = new byte[] { (byte)0x05, (byte)0x02, (byte)0x00 };
 
-            symbolBaseComm.Send(new PortData(powerDownCommand, powerDownCommand.Length));
+            try
+            {
+                symbolBaseComm.Send(new PortData(powerDownCommand, powerDownCommand.Length));
 
-            // The reply is read only to consume it; its content is not checked.
-            symbolBaseComm.Receive();
-
-            symbolBaseComm.Close();
+                // The reply is read only to consume it; its content is not checked.
+                symbolBaseComm.Receive();
+            }
+            finally
+            {
+                symbolBaseComm.Close();
+            }
         }
 
         public void ClearBarcodes()
@@ -78,11 +89,16 @@ namespace BarcodeLibrary
 
             byte[] clearBarcodesCommand = new byte[] { (byte)0x02, (byte)0x02, (byte)0x00 };
 
-            symbolBaseComm.Send(new PortData(clearBarcodesCommand, clearBarcodesCommand.Length));
+            try
+            {
+                symbolBaseComm.Send(new PortData(clearBarcodesCommand, clearBarcodesCommand.Length));
 
-            symbolBaseComm.Receive();
-
-            symbolBaseComm.Close();
+                symbolBaseComm.Receive();
+            }
+            finally
+            {
+                symbolBaseComm.Close();
+            }
         }
 
         public void SyncClock()
@@ -106,11 +122,16 @@ namespace BarcodeLibrary
             setTimeCommand[7] = (byte)timeToSet.Month;
             setTimeCommand[8] = (byte)(timeToSet.Year - 2000);
 
-            symbolBaseComm.Send(new PortData(setTimeCommand, setTimeCommand.Length));
+            try
+            {
+                symbolBaseComm.Send(new PortData(setTimeCommand, setTimeCommand.Length));
 
-            symbolBaseComm.Receive();
-
-            symbolBaseComm.Close();
+                symbolBaseComm.Receive();
+            }
+            finally
+            {
+                symbolBaseComm.Close();
+            }
         }
 
         public DateTime? GetTime()
@@ -119,11 +140,17 @@ namespace BarcodeLibrary
 
             byte[] getTimeCommand = new byte[] { (byte)0x0A, (byte)0x02, (byte)0x00 };
 
-            symbolBaseComm.Send(new PortData(getTimeCommand, getTimeCommand.Length));
+            PortData responseBuffer;
+            try
+            {
+                symbolBaseComm.Send(new PortData(getTimeCommand, getTimeCommand.Length));
 
-            PortData responseBuffer = symbolBaseComm.Receive();
-
-            symbolBaseComm.Close();
+                responseBuffer = symbolBaseComm.Receive();
+            }
+            finally
+            {
+                symbolBaseComm.Close();
+            }
 
             // At least 10 bytes with 0x06 first are required before bytes 3 to 8 are read as the
             // time.
@@ -161,22 +188,34 @@ namespace BarcodeLibrary
             PortData portData = null;
 
             // Up to 5 send/receive rounds, 200 ms apart, until a reply of at least 10 bytes
-            // starting with 0x06 arrives.
-            for (int retryCount = 0; retryCount < 5 && validData == false; retryCount++)
+            // starting with 0x06 arrives; a round with no reply in time is retried too.
+            try
             {
-                symbolBaseComm.Send(new PortData(getBarcodeDataCommand, getBarcodeDataCommand.Length));
-                portData = symbolBaseComm.Receive();
-
-                if (portData.NumBytes >= 10 && portData.Bytes[0] == 0x06)
+                for (int retryCount = 0; retryCount < 5 && validData == false; retryCount++)
                 {
-                    validData = true;
-                    break;
+                    symbolBaseComm.Send(new PortData(getBarcodeDataCommand, getBarcodeDataCommand.Length));
+                    try
+                    {
+                        portData = symbolBaseComm.Receive();
+                    }
+                    catch (TimeoutException)
+                    {
+                        portData = new PortData(new byte[0], 0);
+                    }
+
+                    if (portData.NumBytes >= 10 && portData.Bytes[0] == 0x06)
+                    {
+                        validData = true;
+                        break;
+                    }
+
+                    Thread.Sleep(200);
                 }
-
-                Thread.Sleep(200);
             }
-
-            symbolBaseComm.Close();
+            finally
+            {
+                symbolBaseComm.Close();
+            }
 
 
             // The first 10 bytes are a header; records start at offset 10.
@@ -259,11 +298,16 @@ namespace BarcodeLibrary
             sendDataCommand[3] = (byte)parameterNumber;
             sendDataCommand[4] = (byte)value;
 
-            symbolBaseComm.Send(new PortData(sendDataCommand, sendDataCommand.Length));
+            try
+            {
+                symbolBaseComm.Send(new PortData(sendDataCommand, sendDataCommand.Length));
 
-            symbolBaseComm.Receive();
-
-            symbolBaseComm.Close();
+                symbolBaseComm.Receive();
+            }
+            finally
+            {
+                symbolBaseComm.Close();
+            }
         }
 
         public void SetDefaults()
@@ -273,11 +317,16 @@ namespace BarcodeLibrary
             // This payload is fixed and is sent unchanged on every call.
             byte[] sendDataCommand = new byte[] { (byte)0x04, (byte)0x02, (byte)0x01, (byte)0x01, (byte)0x00, (byte)0xD7, (byte)0x7B };
 
-            symbolBaseComm.Send(new PortData(sendDataCommand, sendDataCommand.Length));
+            try
+            {
+                symbolBaseComm.Send(new PortData(sendDataCommand, sendDataCommand.Length));
 
-            symbolBaseComm.Receive();
-
-            symbolBaseComm.Close();
+                symbolBaseComm.Receive();
+            }
+            finally
+            {
+                symbolBaseComm.Close();
+            }
         }
         #endregion
 

@@ -133,9 +133,18 @@ namespace BarcodeLibrary
         public PortData Receive()
         {
             PortData receivedPortData = new PortData(new byte[7000], 7000);
-            // A single Read returns whatever has arrived so far, which may be only part of a
-            // reply. NumBytes is set to that count.
+            // The first Read waits for the reply to start and returns what has arrived so far;
+            // the rest is read until the line has been quiet for 100 ms. NumBytes is the total.
             receivedPortData.NumBytes = this.port.Read(receivedPortData.Bytes, 0, receivedPortData.Bytes.Length);
+            while (receivedPortData.NumBytes < receivedPortData.Bytes.Length)
+            {
+                Thread.Sleep(100);
+                if (this.port.BytesToRead == 0)
+                {
+                    break;
+                }
+                receivedPortData.NumBytes += this.port.Read(receivedPortData.Bytes, receivedPortData.NumBytes, receivedPortData.Bytes.Length - receivedPortData.NumBytes);
+            }
             return receivedPortData;
         }
     }

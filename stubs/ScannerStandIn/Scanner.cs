@@ -33,6 +33,8 @@ namespace ScannerStandIn
         public Dictionary<byte, byte> Parameters = new Dictionary<byte, byte>();
         public TimeSpan ClockOffset;
         public bool PoweredDown;
+        // Commands still to be left unanswered, as a scanner out of reach leaves them.
+        public int Unanswered;
         public string Path;
 
         private int master;
@@ -119,7 +121,7 @@ namespace ScannerStandIn
 
         /// <summary>
         /// A command is one burst of bytes: it is answered once the line has been quiet for
-        /// 100 ms.
+        /// 100 ms, and the reply is written at about the line's speed.
         /// </summary>
         private void Serve()
         {
@@ -135,9 +137,11 @@ namespace ScannerStandIn
                 {
                     byte[] reply = this.Answer(command.ToArray());
                     command.Clear();
-                    if (reply != null)
+                    // 8 bytes each 10 ms: about the 9600 baud of the line, at 11 bits a byte.
+                    for (int sent = 0; reply != null && sent < reply.Length; sent += 8)
                     {
-                        write(this.master, reply, (IntPtr)reply.Length);
+                        write(this.master, reply.Skip(sent).Take(8).ToArray(), (IntPtr)Math.Min(8, reply.Length - sent));
+                        Thread.Sleep(10);
                     }
                 }
             }
@@ -145,11 +149,12 @@ namespace ScannerStandIn
         }
 
         /// <summary>
-        /// Applies a command and returns its reply, or null once powered down.
+        /// Applies a command and returns its reply, or null once powered down or while commands are
+        /// to be left unanswered.
         /// </summary>
         private byte[] Answer(byte[] command)
         {
-            if (this.PoweredDown)
+            if (this.PoweredDown || this.Unanswered-- > 0)
             {
                 return null;
             }

@@ -13,11 +13,15 @@ namespace BarcodeDevice.Tests
     public class LibraryTests
     {
         [Fact]
-        public void InterrogateReturnsSerialNumberAndVersion()
+        public void InterrogateReturnsSerialNumberAndVersionAfterATimeout()
         {
             using (Scanner scanner = ProgramTests.StartScanner(0))
             {
-                InterrogateResponse response = new BarcodeFunctions(scanner.Path).Interrogate();
+                BarcodeFunctions device = new BarcodeFunctions(scanner.Path);
+                scanner.Unanswered = 1;
+                Assert.Throws<TimeoutException>(() => device.Interrogate());
+
+                InterrogateResponse response = device.Interrogate();
 
                 Assert.Equal("001a2b3c4d5e6f70", response.SerialNumber);
                 Assert.Equal(scanner.SoftwareVersion, response.SoftwareVersion);
@@ -68,14 +72,29 @@ namespace BarcodeDevice.Tests
         }
 
         [Fact]
-        public void GetBarcodesSkipsCodeTypeZeroAndReadsTheNext()
+        public void GetBarcodesRetriesAfterATimeoutAndSkipsCodeTypeZero()
         {
             using (Scanner scanner = ProgramTests.StartScanner(0, (0x0B, "4006381333931"), (0x00, "PADDING"), (0x03, "ABC-123")))
             {
+                scanner.Unanswered = 1;
                 var barcodes = new BarcodeFunctions(scanner.Path).GetBarcodes();
 
                 Assert.Equal(new[] { "4006381333931", "ABC-123" }, barcodes.Select(barcode => barcode.Code));
                 Assert.Equal(new[] { "EAN-13", "Code 128" }, barcodes.Select(barcode => barcode.CodeType));
+            }
+        }
+
+        [Fact]
+        public void GetBarcodesReadsAReplyThatTakesLongerThanTheWaitBeforeReading()
+        {
+            using (Scanner scanner = ProgramTests.StartScanner(0))
+            {
+                for (int i = 0; i < 40; i++)
+                {
+                    scanner.AddScan(0x0B, "40063813339" + i.ToString("D2"));
+                }
+
+                Assert.Equal(scanner.Scans.Select(scan => scan.Code), new BarcodeFunctions(scanner.Path).GetBarcodes().Select(barcode => barcode.Code));
             }
         }
     }

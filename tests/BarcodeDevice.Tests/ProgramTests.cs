@@ -83,7 +83,7 @@ namespace BarcodeDevice.Tests
         {
             using (Scanner scanner = StartScannerWithTwoScans())
             {
-                Assert.Empty(RunProgram(Port(scanner), "/clearbarcodes"));
+                Assert.Empty(RunProgram("/clearbarcodes", Port(scanner)));
                 Assert.Empty(scanner.Scans);
             }
         }
@@ -93,7 +93,7 @@ namespace BarcodeDevice.Tests
         {
             using (Scanner scanner = StartScanner(-3600))
             {
-                RunProgram(Port(scanner), "/synctime");
+                RunProgram("/synctime", Port(scanner));
                 Assert.InRange(scanner.ClockOffset.TotalSeconds, -3, 3);
             }
         }

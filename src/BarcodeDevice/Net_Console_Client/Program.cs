@@ -112,14 +112,10 @@ namespace BarcodeDevice.Net_Console_Client
                 else if (commandArg.ToLower().Equals("/clearbarcodes"))
                 {
                     clearBarcodes = true;
-                    // /clearbarcodes and /synctime stop argument parsing, so any options after
-                    // them are ignored.
-                    break;
                 }
                 else if (commandArg.ToLower().Equals("/synctime"))
                 {
                     syncClock = true;
-                    break;
                 }
                 else if (commandArg.ToLower().Equals("/adjusttime"))
                 {
@@ -170,14 +166,16 @@ namespace BarcodeDevice.Net_Console_Client
 
             BarcodeFunctions barcodeDevice = null;
 
-            // With an explicit port, Interrogate only has to avoid throwing; a null reply is still
-            // taken as a device found.
+            // With an explicit port, Interrogate must give a valid reply, as it must when probing.
             if (!barcodeDevicePort.Equals(String.Empty))
             {
                 try
                 {
                     barcodeDevice = new BarcodeFunctions(barcodeDevicePort);
-                    barcodeDevice.Interrogate();
+                    if (barcodeDevice.Interrogate() == null)
+                    {
+                        barcodeDevice = null;
+                    }
                 }
                 catch
                 {
