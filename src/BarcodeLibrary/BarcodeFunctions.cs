@@ -28,7 +28,7 @@ namespace BarcodeLibrary
 
             symbolBaseComm.Open();
 
-            byte[] interrogateCommand = new byte[] { (byte)0x01, (byte)0x02, (byte)0x00 };
+            byte[] interrogateCommand = new byte[] { 0x01, 0x02, 0x00 };
 
             PortData responseBuffer;
             try
@@ -68,7 +68,7 @@ namespace BarcodeLibrary
         {
             symbolBaseComm.Open();
 
-            byte[] powerDownCommand = new byte[] { (byte)0x05, (byte)0x02, (byte)0x00 };
+            byte[] powerDownCommand = new byte[] { 0x05, 0x02, 0x00 };
 
             try
             {
@@ -87,7 +87,7 @@ namespace BarcodeLibrary
         {
             symbolBaseComm.Open();
 
-            byte[] clearBarcodesCommand = new byte[] { (byte)0x02, (byte)0x02, (byte)0x00 };
+            byte[] clearBarcodesCommand = new byte[] { 0x02, 0x02, 0x00 };
 
             try
             {
@@ -138,7 +138,7 @@ namespace BarcodeLibrary
         {
             symbolBaseComm.Open();
 
-            byte[] getTimeCommand = new byte[] { (byte)0x0A, (byte)0x02, (byte)0x00 };
+            byte[] getTimeCommand = new byte[] { 0x0A, 0x02, 0x00 };
 
             PortData responseBuffer;
             try
@@ -181,7 +181,7 @@ namespace BarcodeLibrary
 
             List<BarcodeDataResponse> barcodes = new List<BarcodeDataResponse>();
 
-            byte[] getBarcodeDataCommand = new byte[] { (byte)0x07, (byte)0x02, (byte)0x00 };
+            byte[] getBarcodeDataCommand = new byte[] { 0x07, 0x02, 0x00 };
 
 
             bool validData = false;
@@ -231,10 +231,10 @@ namespace BarcodeLibrary
 
                     if (packetSize > 0)
                     {
-                        int divider = portData.Bytes[i + 1];
+                        int codeType = portData.Bytes[i + 1];
 
                         // Records with code type 0 are skipped but still stepped over.
-                        if (divider > 0)
+                        if (codeType > 0)
                         {
                             BarcodeDataResponse barcode = new BarcodeDataResponse();
 
@@ -294,13 +294,13 @@ namespace BarcodeLibrary
         {
             symbolBaseComm.Open();
 
-            byte[] sendDataCommand = new byte[] { 0x03, 0x02, 0x03, 0x00, 0x00, 0x00, 0x00 };
-            sendDataCommand[3] = (byte)parameterNumber;
-            sendDataCommand[4] = (byte)value;
+            byte[] setParameterCommand = new byte[] { 0x03, 0x02, 0x03, 0x00, 0x00, 0x00, 0x00 };
+            setParameterCommand[3] = (byte)parameterNumber;
+            setParameterCommand[4] = (byte)value;
 
             try
             {
-                symbolBaseComm.Send(new PortData(sendDataCommand, sendDataCommand.Length));
+                symbolBaseComm.Send(new PortData(setParameterCommand, setParameterCommand.Length));
 
                 symbolBaseComm.Receive();
             }
@@ -315,11 +315,11 @@ namespace BarcodeLibrary
             symbolBaseComm.Open();
 
             // This payload is fixed and is sent unchanged on every call.
-            byte[] sendDataCommand = new byte[] { (byte)0x04, (byte)0x02, (byte)0x01, (byte)0x01, (byte)0x00, (byte)0xD7, (byte)0x7B };
+            byte[] setDefaultsCommand = new byte[] { 0x04, 0x02, 0x01, 0x01, 0x00, 0xD7, 0x7B };
 
             try
             {
-                symbolBaseComm.Send(new PortData(sendDataCommand, sendDataCommand.Length));
+                symbolBaseComm.Send(new PortData(setDefaultsCommand, setDefaultsCommand.Length));
 
                 symbolBaseComm.Receive();
             }
