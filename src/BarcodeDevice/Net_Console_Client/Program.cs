@@ -1,7 +1,6 @@
 using System;
 using System.IO.Ports;
 using System.Collections.Generic;
-using System.Linq;
 using BarcodeLibrary;
 
 namespace BarcodeDevice.Net_Console_Client
@@ -24,7 +23,7 @@ namespace BarcodeDevice.Net_Console_Client
             bool adjustTime = false;
             string prefix = String.Empty;
             string suffix = String.Empty;
-            bool waitForKeyBeforExit = false;
+            bool waitForKeyBeforeExit = false;
 
             foreach (string commandArg in args)
             {
@@ -35,7 +34,7 @@ namespace BarcodeDevice.Net_Console_Client
                 }
                 else if (commandArg.ToLower().Equals("/pause"))
                 {
-                    waitForKeyBeforExit = true;
+                    waitForKeyBeforeExit = true;
                     if (verboseMode)
                     {
                         Console.WriteLine("Pause before program exit activated");
@@ -56,10 +55,9 @@ namespace BarcodeDevice.Net_Console_Client
                     dateFormat = commandArg.Split("=\"".ToCharArray())[1];
                     try
                     {
-                        DateTime dateTime = DateTime.Now;
                         // The format is tried once on the current time, so an invalid pattern
                         // fails here and not while printing.
-                        dateTime.ToString(dateFormat);
+                        DateTime.Now.ToString(dateFormat);
 
                         if (verboseMode)
                         {
@@ -69,10 +67,9 @@ namespace BarcodeDevice.Net_Console_Client
                     catch
                     {
                         Console.WriteLine("Error: Invalid date format: " + dateFormat);
-                        if (waitForKeyBeforExit)
+                        if (waitForKeyBeforeExit)
                         {
-                            if (waitForKeyBeforExit == true)
-                                Console.ReadKey();
+                            Console.ReadKey();
                         }
                         return;
                     }
@@ -146,7 +143,7 @@ namespace BarcodeDevice.Net_Console_Client
                     Console.WriteLine("For more information, application and source code; visit http://www.scanner-tools.example");
                     Console.WriteLine();
 
-                    if (waitForKeyBeforExit)
+                    if (waitForKeyBeforeExit)
                     {
                         Console.ReadKey();
                     }
@@ -156,7 +153,7 @@ namespace BarcodeDevice.Net_Console_Client
                 {
                     Console.WriteLine("Error: Invalid argument: " + commandArg);
                     Console.WriteLine("Use /? to view available arguments");
-                    if (waitForKeyBeforExit)
+                    if (waitForKeyBeforeExit)
                     {
                         Console.ReadKey();
                     }
@@ -180,7 +177,7 @@ namespace BarcodeDevice.Net_Console_Client
                 catch
                 {
                     Console.WriteLine("Error: No device found on: " + barcodeDevicePort);
-                    if (waitForKeyBeforExit)
+                    if (waitForKeyBeforeExit)
                     {
                         Console.ReadKey();
                     }
@@ -235,7 +232,7 @@ namespace BarcodeDevice.Net_Console_Client
             if (barcodeDevice == null)
             {
                 Console.WriteLine("Error: No device found!");
-                if (waitForKeyBeforExit)
+                if (waitForKeyBeforeExit)
                 {
                     Console.ReadKey();
                 }
@@ -286,7 +283,7 @@ namespace BarcodeDevice.Net_Console_Client
                     if (barcodes == null)
                     {
                         Console.WriteLine("Error: Could not retrieve barcodes from device!");
-                        if (waitForKeyBeforExit)
+                        if (waitForKeyBeforeExit)
                         {
                             Console.ReadKey();
                         }
@@ -297,7 +294,7 @@ namespace BarcodeDevice.Net_Console_Client
                     if (verboseMode && barcodes.Count == 0)
                     {
                         Console.WriteLine("No barcodes found on device");
-                        if (waitForKeyBeforExit)
+                        if (waitForKeyBeforeExit)
                         {
                             Console.ReadKey();
                         }
@@ -306,8 +303,8 @@ namespace BarcodeDevice.Net_Console_Client
                 }
                 catch (Exception ex)
                 {
-                    Console.WriteLine("Error: Could not retrieve barcodes from device!" + System.Environment.NewLine + ex.Message);
-                    if (waitForKeyBeforExit)
+                    Console.WriteLine("Error: Could not retrieve barcodes from device!" + Environment.NewLine + ex.Message);
+                    if (waitForKeyBeforeExit)
                     {
                         Console.ReadKey();
                     }
@@ -327,7 +324,7 @@ namespace BarcodeDevice.Net_Console_Client
                         if (!deviceTime.HasValue)
                         {
                             Console.WriteLine("Error: Could not retrieve device time");
-                            if (waitForKeyBeforExit)
+                            if (waitForKeyBeforeExit)
                             {
                                 Console.ReadKey();
                             }
@@ -347,7 +344,7 @@ namespace BarcodeDevice.Net_Console_Client
                     catch (Exception ex)
                     {
                         Console.WriteLine("Error: Could not retrieve device time: " + ex.Message);
-                        if (waitForKeyBeforExit)
+                        if (waitForKeyBeforeExit)
                         {
                             Console.ReadKey();
                         }
@@ -364,8 +361,7 @@ namespace BarcodeDevice.Net_Console_Client
                     }
                     else
                     {
-                        DateTime times = barcode.Timestamp.Add((TimeSpan)timeDif);
-                        data = times.ToString(dateFormat);
+                        data = barcode.Timestamp.Add((TimeSpan)timeDif).ToString(dateFormat);
                     }
  
                     Console.WriteLine(prefix + barcode.Code + suffix + separator + data);
@@ -389,7 +385,7 @@ namespace BarcodeDevice.Net_Console_Client
                     }
                 }
             }
-            if (waitForKeyBeforExit)
+            if (waitForKeyBeforeExit)
             {
                 Console.ReadKey();
             }
