@@ -62,8 +62,8 @@ namespace BarcodeLibrary
             this.CodeTypes.Add(0x4B, "EAN-13+2");
             this.CodeTypes.Add(0x8B, "EAN-13+5");
             this.CodeTypes.Add(0x0A, "EAN-8");
-            this.CodeTypes.Add(74, "EAN-8+2");
-            this.CodeTypes.Add(138, "EAN-8+5");
+            this.CodeTypes.Add(0x4A, "EAN-8+2");
+            this.CodeTypes.Add(0x8A, "EAN-8+5");
             this.CodeTypes.Add(0x05, "IATA");
             this.CodeTypes.Add(0x19, "ISBT-128");
             this.CodeTypes.Add(0x21, "ISBT-128 Concatenated");
@@ -72,24 +72,24 @@ namespace BarcodeLibrary
             this.CodeTypes.Add(0x0E, "MSI");
             this.CodeTypes.Add(0x11, "PDF-417");
             this.CodeTypes.Add(0x26, "Postbar (Canada)");
-            this.CodeTypes.Add(30, "Postnet (US)");
-            this.CodeTypes.Add(35, "Postal (Australia)");
+            this.CodeTypes.Add(0x1E, "Postnet (US)");
+            this.CodeTypes.Add(0x23, "Postal (Australia)");
             this.CodeTypes.Add(0x22, "Postal (Japan)");
             this.CodeTypes.Add(0x27, "Postal (UK)");
             this.CodeTypes.Add(0x1C, "QR Code");
             this.CodeTypes.Add(0x31, "RSS Limited");
-            this.CodeTypes.Add(48, "RSS-14");
+            this.CodeTypes.Add(0x30, "RSS-14");
             this.CodeTypes.Add(0x32, "RSS Expanded");
             this.CodeTypes.Add(0x24, "Signature");
             this.CodeTypes.Add(0x15, "Trioptic Code 39");
-            this.CodeTypes.Add(8, "UPCA");
+            this.CodeTypes.Add(0x08, "UPCA");
             this.CodeTypes.Add(0x48, "UPCA+2");
             this.CodeTypes.Add(0x88, "UPCA+5");
-            this.CodeTypes.Add(9, "UPCE");
+            this.CodeTypes.Add(0x09, "UPCE");
             this.CodeTypes.Add(0x49, "UPCE+2");
             this.CodeTypes.Add(0x89, "UPCE+5");
             this.CodeTypes.Add(0x10, "UPCE1");
-            this.CodeTypes.Add(80, "UPCE1+2");
+            this.CodeTypes.Add(0x50, "UPCE1+2");
             this.CodeTypes.Add(0x90, "UPCE1+5");
         }
 
