@@ -18,7 +18,7 @@ namespace BarcodeLibrary
     }
 
     /// <summary>
-    /// Table-driven reflected CRC-16 over the polynomial 0xA001 (40961), starting at 0xFFFF and
+    /// Table-driven reflected CRC-16 over the polynomial 0xA001, starting at 0xFFFF and
     /// inverted at the end.
     /// </summary>
     class SymbolCrc16
@@ -29,9 +29,9 @@ namespace BarcodeLibrary
         public SymbolCrc16()
         {
             this.CrcTable = new UInt16[256];
-            // 40961 is 0xA001, the bit-reversed form of 0x8005, which fits the right-shifting loop
+            // 0xA001 is the bit-reversed form of 0x8005, which fits the right-shifting loop
             // below.
-            int polynomial = 40961;
+            int polynomial = 0xA001;
 
             for (int i = 0; i < 256; i++)
             {
@@ -39,7 +39,7 @@ namespace BarcodeLibrary
                 int value = i;
                 for (int j = 0; j < 8; j++)
                 {
-                    if ((((value ^ crc) & 1) > 0))
+                    if (((value ^ crc) & 1) > 0)
                     {
                         crc = (crc >> 1) ^ polynomial;
                     }
@@ -59,7 +59,7 @@ namespace BarcodeLibrary
             int crc = 0xffff;
             for (int i = 0; i < numBytesToCheck; i++)
             {
-                crc = this.CrcTable[((bytesToCheck[i]) ^ crc) & 0xff] ^ (crc >> 8);
+                crc = this.CrcTable[(bytesToCheck[i] ^ crc) & 0xff] ^ (crc >> 8);
             }
             // The inversion also sets the upper 16 bits of the int; the byte masks below discard
             // them.
